@@ -1,0 +1,279 @@
+#define DEBUG
+#pragma warning disable 1591
+
+namespace daldenia {
+    namespace PSXDTVLib {
+        
+        internal class Module1 {
+            
+            // Methods
+            [System.Runtime.InteropServices.DllImportAttribute("kernel32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern void Sleep(uint p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe void delete (void* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe void* @new(uint p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int IsWindow(HWND__* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int DestroyWindow(HWND__* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int GetWindowRect(HWND__* p0, tagRECT* p1);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int UnregisterHotKey(HWND__* p0, int p1);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int RegisterHotKey(HWND__* p0, int p1, uint p2, uint p3);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int DefWindowProcW(HWND__* p0, uint p1, uint p2, int p3);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int GetWindowLongW(HWND__* p0, int p1);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int SetWindowLongW(HWND__* p0, int p1, int p2);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe HWND__* CreateWindowExW(uint p0, char* p1, char* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe ushort RegisterClassExW(tagWNDCLASSEXW* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int SendMessageW(HWND__* p0, uint p1, uint p2, int p3);
+
+            [System.Runtime.InteropServices.DllImportAttribute("kernel32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe ushort GlobalAddAtomW(char* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int SetupDiDestroyDeviceInfoList(void* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("cfgmgr32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe uint CM_Get_DevNode_Status(uint* p0, uint* p1, uint p2, uint p3);
+
+            [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe uint wcslen(char* p0);
+
+            [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int _wcsnicmp(char* p0, char* p1, uint p2);
+
+            [System.Runtime.InteropServices.DllImportAttribute("cfgmgr32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe uint CM_Get_Device_IDW(uint p0, char* p1, uint p2, uint p3);
+
+            [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int SetupDiEnumDeviceInfo(void* p0, uint p1, _SP_DEVINFO_DATA* p2);
+
+            [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe void* SetupDiGetClassDevsExW(_GUID* p0, char* p1, HWND__* p2, uint p3, void* p4, char* p5, void* p6);
+
+            [System.Runtime.InteropServices.DllImportAttribute("ole32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+            [System.Security.SuppressUnmanagedCodeSecurity()]
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+            public static extern unsafe int CLSIDFromString(char* p0, _GUID* p1);
+
+            /// <summary>
+            /// Tears down a hook window whose first field holds its HWND; a zero handle means no
+            /// window exists, so nothing is unregistered or sent. Hotkeys are released before the
+            /// window is destroyed, because UnregisterHotKey needs the still-valid handle that
+            /// registered them.
+            /// </summary>
+            internal static unsafe void DestroyHookWindow(HookWindow* t)
+            {
+                if ((*((int*)t) != 0))
+                {
+                    SetHotKeys(t, false);
+                    // 32769 is WM_APP + 1 (0x8001). It is sent rather than posted so DestroyWindow
+                    // runs on the window's own thread before this call returns, since a window can
+                    // only be destroyed by the thread that created it.
+                    SendMessage(*((HWND__**)t), 32769, 0, 0);
+                }
+            }
+
+            /// <summary>
+            /// Shared window procedure for every hook window. The per-instance HookWindow pointer
+            /// is kept in the window's user data slot, and the call is then forwarded to
+            /// WindowProc.
+            /// </summary>
+            internal static unsafe int StaticWindowProc(HWND__* hwnd, uint msg, uint wparam, int lparam)
+            {
+                HookWindow* window;
+                int result;
+                // 129 is WM_NCCREATE, the first message that carries the CREATESTRUCT. Its first
+                // field is the lpCreateParams value passed to CreateWindowExW, which is stored
+                // here so later messages can find the instance.
+                if ((msg == 129))
+                {
+                    // -21 is GWLP_USERDATA. The pointer is stored as a 32-bit int, so this only
+                    // holds in a 32-bit process.
+                    SetWindowLongW(hwnd, -21, (*((int*)lparam)));
+                }
+
+                // Messages that arrive before WM_NCCREATE, such as WM_GETMINMAXINFO, find no
+                // stored pointer and fall through to DefWindowProcW.
+                window = (HookWindow*)GetWindowLongW(hwnd, -21);
+                if ((window != null))
+                {
+                    *((HWND__**)window) = hwnd;
+                    result = WindowProc(window, hwnd, msg, wparam, lparam);
+                }
+                else
+                {
+                    result = DefWindowProcW(hwnd, msg, wparam, lparam);
+                }
+                return result;
+            }
+
+            /// <summary>
+            /// Claims or releases VK_SNAPSHOT (44, Print Screen) for all eight combinations of the
+            /// modifiers Alt=1, Ctrl=2 and Shift=4. Plain Print Screen and Alt+Print Screen use the
+            /// fixed ids -2 and -1. The other six ids are read from consecutive ints at byte
+            /// offsets 8 through 28 of the HookWindow. For example, offset 16 is paired with
+            /// modifier 6, which is Ctrl+Shift. Return values are ignored, so a combination already
+            /// taken by another program stays unclaimed and no error is raised.
+            /// </summary>
+            internal static unsafe void SetHotKeys(HookWindow* t, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool register)
+            {
+                if (register)
+                {
+                    RegisterHotKey(*((HWND__**)t), -2, 0, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 8)), 2, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 12)), 4, 44);
+                    RegisterHotKey(*((HWND__**)t), -1, 1, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 16)), 6, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 20)), 5, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 24)), 3, 44);
+                    RegisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 28)), 7, 44);
+                } else
+                {
+                    int i;
+                    UnregisterHotKey(*((HWND__**)t), -2);
+                    UnregisterHotKey(*((HWND__**)t), -1);
+
+                    // Walks offsets 8, 12, 16, 20, 24 and 28, the same six id slots used during
+                    // registration, so every id registered above is released here.
+                    for (i = 0; ((uint) i) < 6; i++)
+                    {
+                        UnregisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 8 + (i * 4))));
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Handles messages for one hook window. WM_CLOSE, WM_CREATE and WM_DESTROY return 0,
+            /// so a close request does not destroy the window. It is only destroyed through the
+            /// private message 32769.
+            /// </summary>
+            internal static unsafe int WindowProc(HookWindow* t, HWND__* hwnd, uint msg, uint wparam, int lparam)
+            {
+                int result;
+                switch (msg)
+                {
+                    // 16 is WM_CLOSE. Returning 0 without calling DefWindowProcW keeps the window
+                    // alive, so the claimed keys are held until DestroyHookWindow runs.
+                    case 16:
+                    {
+                        result = 0;
+                        break;
+                    }
+                    // 786 is WM_HOTKEY, and wparam is the id that was passed to RegisterHotKey.
+                    // The keystroke is consumed here and only traced in debug builds.
+                    case 786:
+                    {
+                        System.Diagnostics.Debug.WriteLine(string.Format("WM_HOTKEY {0}", wparam));
+                        result = 0;
+                        break;
+                    }
+                    // 1 is WM_CREATE. Returning 0 lets creation continue, whereas returning -1
+                    // would make CreateWindowExW fail.
+                    case 1:
+                    {
+                        result = 0;
+                        break;
+                    }
+                    // 2 is WM_DESTROY. No quit message is posted, so a message loop running on
+                    // this thread keeps going after the window is gone.
+                    case 2:
+                    {
+                        result = 0;
+                        break;
+                    }
+                    // The private destroy request sent by DestroyHookWindow. Because it arrives
+                    // through SendMessage, DestroyWindow runs on the window's owning thread.
+                    case 32769:
+                    {
+                        DestroyWindow(hwnd);
+                        result = 0;
+                        break;
+                    }
+                    default:
+                    {
+                        result = DefWindowProcW(hwnd, msg, wparam, lparam);
+                        break;
+                    }
+                }
+                return result;
+            }
+
+            #pragma warning disable 1591
+            internal static unsafe int SendMessage(HWND__* hWnd, uint Msg, uint wParam, int lParam)
+            {
+                int t_ret_0 = SendMessageW(hWnd, Msg, wParam, lParam);
+                return t_ret_0;
+            }
+            #pragma warning restore 1591
+        }
+    }
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace daldenia.PSXDTVLib
+{
+    public class HookPrintScreen : IDisposable
+    {
+        unsafe HookWindow* hookWindow_;
+
+        unsafe void destroyHookWidnow()
+        {
+            if (hookWindow_ != null)
+            {
+                // The field is cleared before the native destroy call, so a repeated Dispose finds
+                // null and never destroys the same window twice.
+                HookWindow* tmp = hookWindow_;
+                hookWindow_ = null;
+                Module1.destroyHookWindow(tmp, 1);
+            }
+        }
+
+        public unsafe void SetPreventSnapshot([MarshalAs(UnmanagedType.U1)] bool bl)
+        {
+            // Does nothing when no hook window exists.
+            if (hookWindow_ != null)
+            {
+                Module1.hookWindowSetPreventSnapshot(hookWindow_, bl);
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // The native window is released only on the disposing path.
+            if (disposing)
+            {
+                destroyHookWidnow();
+            }
+        }
+
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
