@@ -15,7 +15,8 @@ namespace daldenia.PSXDTVLib
                 // null and never destroys the same window twice.
                 HookWindow* tmp = hookWindow_;
                 hookWindow_ = null;
-                Module1.destroyHookWindow(tmp, 1);
+                Module1.DestroyHookWindow(tmp);
+                Module1.delete(tmp);
             }
         }
 
@@ -24,7 +25,7 @@ namespace daldenia.PSXDTVLib
             // Does nothing when no hook window exists.
             if (hookWindow_ != null)
             {
-                Module1.hookWindowSetPreventSnapshot(hookWindow_, bl);
+                Module1.SetHotKeys(hookWindow_, bl);
             }
         }
 
