@@ -122,6 +122,53 @@ namespace daldenia {
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
             public static extern unsafe int CLSIDFromString(char* p0, _GUID* p1);
 
+            // The window procedure of the hook window class, kept alive here for as long as the
+            // class stays registered, which is the life of the process.
+            static WindowProcDelegate windowProc_;
+
+            internal unsafe delegate int WindowProcDelegate(HWND__* hwnd, uint msg, uint wparam, int lparam);
+
+            /// <summary>
+            /// Creates a hidden hook window. The HookWindow is allocated with new and zeroed, and
+            /// its six id slots get atoms from GlobalAddAtomW. The window class is registered on
+            /// the first call. The HookWindow is handed to CreateWindowExW as lpParam, which
+            /// StaticWindowProc stores at WM_NCCREATE. When no window is created, the HookWindow
+            /// is freed and null is returned.
+            /// </summary>
+            internal static unsafe HookWindow* CreateHookWindow()
+            {
+                HookWindow* t = (HookWindow*)@new((uint)sizeof(HookWindow));
+                tagWNDCLASSEXW wc;
+                int i;
+                *t = default(HookWindow);
+                for (i = 0; i < 6; i++)
+                {
+                    fixed (char* name = "daldenia.PSXDTVLib.HotKey" + i)
+                    {
+                        t->hotKeyIds[i] = GlobalAddAtomW(name);
+                    }
+                }
+
+                fixed (char* className = "daldenia.PSXDTVLib.HookWindow")
+                {
+                    if (windowProc_ == null)
+                    {
+                        windowProc_ = StaticWindowProc;
+                        wc = default(tagWNDCLASSEXW);
+                        wc.cbSize = (uint)sizeof(tagWNDCLASSEXW);
+                        wc.lpfnWndProc = (void*)System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(windowProc_);
+                        wc.lpszClassName = className;
+                        RegisterClassExW(&wc);
+                    }
+                    if (CreateWindowExW(0, className, className, 0, 0, 0, 0, 0, null, null, null, t) == null)
+                    {
+                        delete(t);
+                        t = null;
+                    }
+                }
+                return t;
+            }
+
             /// <summary>
             /// Tears down a hook window whose first field holds its HWND; a zero handle means no
             /// window exists, so nothing is unregistered or sent. Hotkeys are released before the

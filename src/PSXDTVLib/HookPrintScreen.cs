@@ -7,6 +7,15 @@ namespace daldenia.PSXDTVLib
     {
         unsafe HookWindow* hookWindow_;
 
+        /// <summary>
+        /// Creates the hidden window that claims Print Screen while prevention is on. Its
+        /// messages are handled by the message loop of the thread that creates it.
+        /// </summary>
+        public unsafe HookPrintScreen()
+        {
+            hookWindow_ = Module1.CreateHookWindow();
+        }
+
         unsafe void destroyHookWidnow()
         {
             if (hookWindow_ != null)
