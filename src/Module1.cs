@@ -312,6 +312,43 @@ namespace daldenia {
                 return result;
             }
 
+            /// <summary>
+            /// Finds the first present device of the class classGuid whose device id starts with
+            /// deviceIdPrefix, compared without case, and returns its DeviceStatus: 0 (OK) when it
+            /// is started and has no problem, 2 (Disabled) otherwise. 1 (NotFounded) when no
+            /// device matches or classGuid cannot be parsed. The device list is always freed.
+            /// </summary>
+            internal static unsafe int GetDeviceStatus(char* classGuid, char* deviceIdPrefix)
+            {
+                _GUID guid;
+                _SP_DEVINFO_DATA data;
+                // 201 is MAX_DEVICE_ID_LEN (200) and the terminating null.
+                char* id = stackalloc char[201];
+                uint i, status = 0, problem = 0;
+                void* list;
+                int result = 1;
+                if ((CLSIDFromString(classGuid, &guid) < 0))
+                {
+                    return 1;
+                }
+
+                // 2 is DIGCF_PRESENT.
+                list = SetupDiGetClassDevsExW(&guid, null, null, 2, null, null, null);
+                data.cbSize = (uint)sizeof(_SP_DEVINFO_DATA);
+                for (i = 0; SetupDiEnumDeviceInfo(list, i, &data) != 0; i++)
+                {
+                    if ((CM_Get_Device_IDW(data.DevInst, id, 201, 0) == 0) && (_wcsnicmp(id, deviceIdPrefix, wcslen(deviceIdPrefix)) == 0))
+                    {
+                        CM_Get_DevNode_Status(&status, &problem, data.DevInst, 0);
+                        // 0x400 is DN_HAS_PROBLEM and 0x8 is DN_STARTED.
+                        result = (((status & 0x400) != 0) || ((status & 0x8) == 0)) ? 2 : 0;
+                        break;
+                    }
+                }
+                SetupDiDestroyDeviceInfoList(list);
+                return result;
+            }
+
             #pragma warning disable 1591
             internal static unsafe int SendMessage(HWND__* hWnd, uint Msg, uint wParam, int lParam)
             {

@@ -13,6 +13,19 @@ namespace daldenia.PSXDTVLib
     public class TunerDevice
     {
         /// <summary>
+        /// The status of the first present device of the class classGuid, in the form
+        /// "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}", whose device id starts with deviceIdPrefix
+        /// (compared without case).
+        /// </summary>
+        public static unsafe DeviceStatus GetStatus(string classGuid, string deviceIdPrefix)
+        {
+            fixed (char* guid = classGuid, prefix = deviceIdPrefix)
+            {
+                return (DeviceStatus)Module1.GetDeviceStatus(guid, prefix);
+            }
+        }
+
+        /// <summary>
         /// Private, so no code outside this class can create an instance.
         /// </summary>
         private TunerDevice()
