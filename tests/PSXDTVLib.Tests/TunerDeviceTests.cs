@@ -7,7 +7,7 @@ namespace daldenia.PSXDTVLib.Tests
 {
     public class TunerDeviceTests
     {
-        const string Tuners = "{6bdd1fc6-810f-11d0-bec7-08002be2092f}";
+        const string Tuners = "{4d36e96c-e325-11ce-bfc1-08002be10318}";
 
         // The stand-in's device list: class GUID, device id, status flags (hex), problem code.
         // DN_STARTED is 0x8 and DN_HAS_PROBLEM 0x400.
