@@ -18,8 +18,8 @@ namespace daldenia.PSXDTVLib.Tests
             {
                 "{4d36e972-e325-11ce-bfc1-08002be10318} USB\\VID_0BDA&PID_2838\\9 180A 0",
                 Tuners + " USB\\VID_0BDA&PID_2832\\1 1C0A 28",
-                Tuners + " USB\\VID_0BDA&PID_2838\\1 180A 0",
                 Tuners + " USB\\VID_0BDA&PID_2839\\1 1802 0",
+                Tuners + " USB\\VID_0BDA&PID_2838\\1 180A 0",
             });
             Environment.SetEnvironmentVariable("PSXDTVLIB_DEVICES", path);
         }
