@@ -16,7 +16,7 @@ namespace daldenia.PSXDTVLib
             hookWindow_ = Module1.CreateHookWindow();
         }
 
-        unsafe void destroyHookWidnow()
+        unsafe void destroyHookWindow()
         {
             if (hookWindow_ != null)
             {
@@ -43,7 +43,7 @@ namespace daldenia.PSXDTVLib
             // The native window is released only on the disposing path.
             if (disposing)
             {
-                destroyHookWidnow();
+                destroyHookWindow();
             }
         }
 
