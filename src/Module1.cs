@@ -249,7 +249,7 @@ namespace daldenia {
 
                     // Walks offsets 8, 12, 16, 20, 24 and 28, the same six id slots used during
                     // registration, so every id registered above is released here.
-                    for (i = 0; ((uint) i) < 6; i++)
+                    for (i = 0; i < 6; i++)
                     {
                         UnregisterHotKey(*((HWND__**)t), *((int*)((byte*)t + 8 + (i * 4))));
                     }
@@ -352,8 +352,7 @@ namespace daldenia {
             #pragma warning disable 1591
             internal static unsafe int SendMessage(HWND__* hWnd, uint Msg, uint wParam, int lParam)
             {
-                int t_ret_0 = SendMessageW(hWnd, Msg, wParam, lParam);
-                return t_ret_0;
+                return SendMessageW(hWnd, Msg, wParam, lParam);
             }
             #pragma warning restore 1591
         }
