@@ -13,7 +13,7 @@ namespace daldenia.PSXDTVLib
         /// </summary>
         public unsafe HookPrintScreen()
         {
-            hookWindow_ = Module1.CreateHookWindow();
+            hookWindow_ = NativeMethods.CreateHookWindow();
         }
 
         unsafe void destroyHookWindow()
@@ -24,8 +24,8 @@ namespace daldenia.PSXDTVLib
                 // null and never destroys the same window twice.
                 HookWindow* tmp = hookWindow_;
                 hookWindow_ = null;
-                Module1.DestroyHookWindow(tmp);
-                Module1.delete(tmp);
+                NativeMethods.DestroyHookWindow(tmp);
+                NativeMethods.delete(tmp);
             }
         }
 
@@ -34,7 +34,7 @@ namespace daldenia.PSXDTVLib
             // Does nothing when no hook window exists.
             if (hookWindow_ != null)
             {
-                Module1.SetHotKeys(hookWindow_, bl);
+                NativeMethods.SetHotKeys(hookWindow_, bl);
             }
         }
 

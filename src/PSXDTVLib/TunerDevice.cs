@@ -19,7 +19,7 @@ namespace daldenia.PSXDTVLib
         {
             fixed (char* guid = classGuid, prefix = deviceIdPrefix)
             {
-                return (DeviceStatus)Module1.GetDeviceStatus(guid, prefix);
+                return (DeviceStatus)NativeMethods.GetDeviceStatus(guid, prefix);
             }
         }
 

@@ -4,7 +4,7 @@
 namespace daldenia {
     namespace PSXDTVLib {
         
-        internal class Module1 {
+        internal class NativeMethods {
             
             // Methods
             [System.Runtime.InteropServices.DllImportAttribute("kernel32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
