@@ -10,117 +10,117 @@ namespace daldenia {
             [System.Runtime.InteropServices.DllImportAttribute("kernel32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern void Sleep(uint p0);
+            public static extern void Sleep(uint dwMilliseconds);
 
             [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe void delete (void* p0);
+            public static extern unsafe void delete (void* ptr);
 
             [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe void* @new(uint p0);
+            public static extern unsafe void* @new(uint size);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int IsWindow(HWND__* p0);
+            public static extern unsafe int IsWindow(HWND__* hWnd);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int DestroyWindow(HWND__* p0);
+            public static extern unsafe int DestroyWindow(HWND__* hWnd);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int GetWindowRect(HWND__* p0, tagRECT* p1);
+            public static extern unsafe int GetWindowRect(HWND__* hWnd, tagRECT* lpRect);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int UnregisterHotKey(HWND__* p0, int p1);
+            public static extern unsafe int UnregisterHotKey(HWND__* hWnd, int id);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int RegisterHotKey(HWND__* p0, int p1, uint p2, uint p3);
+            public static extern unsafe int RegisterHotKey(HWND__* hWnd, int id, uint fsModifiers, uint vk);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int DefWindowProcW(HWND__* p0, uint p1, uint p2, int p3);
+            public static extern unsafe int DefWindowProcW(HWND__* hWnd, uint Msg, uint wParam, int lParam);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int GetWindowLongW(HWND__* p0, int p1);
+            public static extern unsafe int GetWindowLongW(HWND__* hWnd, int nIndex);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int SetWindowLongW(HWND__* p0, int p1, int p2);
+            public static extern unsafe int SetWindowLongW(HWND__* hWnd, int nIndex, int dwNewLong);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe HWND__* CreateWindowExW(uint p0, char* p1, char* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11);
+            public static extern unsafe HWND__* CreateWindowExW(uint dwExStyle, char* lpClassName, char* lpWindowName, uint dwStyle, int X, int Y, int nWidth, int nHeight, HWND__* hWndParent, HMENU__* hMenu, HINSTANCE__* hInstance, void* lpParam);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe ushort RegisterClassExW(tagWNDCLASSEXW* p0);
+            public static extern unsafe ushort RegisterClassExW(tagWNDCLASSEXW* lpwcx);
 
             [System.Runtime.InteropServices.DllImportAttribute("user32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int SendMessageW(HWND__* p0, uint p1, uint p2, int p3);
+            public static extern unsafe int SendMessageW(HWND__* hWnd, uint Msg, uint wParam, int lParam);
 
             [System.Runtime.InteropServices.DllImportAttribute("kernel32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe ushort GlobalAddAtomW(char* p0);
+            public static extern unsafe ushort GlobalAddAtomW(char* lpString);
 
             [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int SetupDiDestroyDeviceInfoList(void* p0);
+            public static extern unsafe int SetupDiDestroyDeviceInfoList(void* DeviceInfoSet);
 
             [System.Runtime.InteropServices.DllImportAttribute("cfgmgr32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe uint CM_Get_DevNode_Status(uint* p0, uint* p1, uint p2, uint p3);
+            public static extern unsafe uint CM_Get_DevNode_Status(uint* pulStatus, uint* pulProblemNumber, uint dnDevInst, uint ulFlags);
 
             [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe uint wcslen(char* p0);
+            public static extern unsafe uint wcslen(char* str);
 
             [System.Runtime.InteropServices.DllImportAttribute("msvcrt.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int _wcsnicmp(char* p0, char* p1, uint p2);
+            public static extern unsafe int _wcsnicmp(char* string1, char* string2, uint count);
 
             [System.Runtime.InteropServices.DllImportAttribute("cfgmgr32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe uint CM_Get_Device_IDW(uint p0, char* p1, uint p2, uint p3);
+            public static extern unsafe uint CM_Get_Device_IDW(uint dnDevInst, char* Buffer, uint BufferLen, uint ulFlags);
 
             [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int SetupDiEnumDeviceInfo(void* p0, uint p1, _SP_DEVINFO_DATA* p2);
+            public static extern unsafe int SetupDiEnumDeviceInfo(void* DeviceInfoSet, uint MemberIndex, _SP_DEVINFO_DATA* DeviceInfoData);
 
             [System.Runtime.InteropServices.DllImportAttribute("setupapi.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe void* SetupDiGetClassDevsExW(_GUID* p0, char* p1, HWND__* p2, uint p3, void* p4, char* p5, void* p6);
+            public static extern unsafe void* SetupDiGetClassDevsExW(_GUID* ClassGuid, char* Enumerator, HWND__* hwndParent, uint Flags, void* DeviceInfoSet, char* MachineName, void* Reserved);
 
             [System.Runtime.InteropServices.DllImportAttribute("ole32.dll", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
             [System.Security.SuppressUnmanagedCodeSecurity()]
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-            public static extern unsafe int CLSIDFromString(char* p0, _GUID* p1);
+            public static extern unsafe int CLSIDFromString(char* lpsz, _GUID* pclsid);
 
             // The window procedure of the hook window class, kept alive here for as long as the
             // class stays registered, which is the life of the process.
